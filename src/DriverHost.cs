@@ -115,9 +115,9 @@ namespace Revizor.Tsd
             description = "";
             try
             {
-                // Tests with settings from the given XML only; values set through SetParameter are
-                // not applied here.
-                using (RevizorClient c = new RevizorClient(ConnectionSettings.FromXml(connectionXml)))
+                // Tests with the settings Connect would use: the given XML with the stored
+                // parameters applied over it.
+                using (RevizorClient c = new RevizorClient(SettingsFor(connectionXml)))
                     c.Ping();
                 description = _russian ? "Связь с API Revizor установлена." : "Revizor API is reachable.";
                 return Ok();
@@ -136,16 +136,7 @@ namespace Revizor.Tsd
             // An empty equipment type is accepted as a terminal.
             if (!IsTsd(equipmentType))
                 return Fail(1002, "Unsupported equipment type: " + equipmentType);
-            ConnectionSettings cfg = ConnectionSettings.FromXml(connectionXml);
-            string v;
-            // Stored parameters override the connection XML; an empty stored ApiUrl does not
-            // replace the XML value, but empty token or warehouse values do.
-            if (_params.TryGetValue("ApiUrl", out v) && !string.IsNullOrEmpty(v)) cfg.ApiUrl = v.TrimEnd('/');
-            if (_params.TryGetValue("ApiToken", out v)) cfg.ApiToken = v;
-            if (_params.TryGetValue("WarehouseId", out v)) cfg.WarehouseId = v;
-            int t;
-            if (_params.TryGetValue("TimeoutSec", out v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out t) && t > 0)
-                cfg.TimeoutSec = t;
+            ConnectionSettings cfg = SettingsFor(connectionXml);
             if (string.IsNullOrEmpty(cfg.ApiUrl))
                 return Fail(1003, "ApiUrl is empty");
             // Each Connect creates a new session with a fresh id, even for identical settings; the
@@ -156,6 +147,21 @@ namespace Revizor.Tsd
             deviceId = id;
             DriverLog.Write("Connect " + id + " " + cfg.ApiUrl);
             return Ok();
+        }
+
+        private ConnectionSettings SettingsFor(string connectionXml)
+        {
+            ConnectionSettings cfg = ConnectionSettings.FromXml(connectionXml);
+            string v;
+            // Stored parameters override the connection XML; an empty stored ApiUrl does not
+            // replace the XML value, but empty token or warehouse values do.
+            if (_params.TryGetValue("ApiUrl", out v) && !string.IsNullOrEmpty(v)) cfg.ApiUrl = v.TrimEnd('/');
+            if (_params.TryGetValue("ApiToken", out v)) cfg.ApiToken = v;
+            if (_params.TryGetValue("WarehouseId", out v)) cfg.WarehouseId = v;
+            int t;
+            if (_params.TryGetValue("TimeoutSec", out v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out t) && t > 0)
+                cfg.TimeoutSec = t;
+            return cfg;
         }
 
         internal bool Disconnect(string deviceId)

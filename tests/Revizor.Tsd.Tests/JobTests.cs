@@ -31,5 +31,24 @@ namespace Revizor.Tsd.Tests
             Assert.Equal("1.0.23.0", ret);
             addIn.Done();
         }
+
+        [Fact]
+        public void Job05_TestsTheConnectionWithTheStoredParameters()
+        {
+            using (var h = new Host())
+            {
+                var equipment = new object[] { "DataCollectionTerminal", Host.ConnectionXml(h.Url), null, null };
+                Assert.True((bool)h.Call("EquipmentTest", equipment));
+
+                h.Call("SetParameter", "ApiUrl", Host.ClosedUrl());
+                Assert.False((bool)h.Call("EquipmentTest", equipment));
+                Assert.Equal(1001, h.LastError());
+
+                h.Call("SetParameter", "ApiUrl", h.Url);
+                var device = new object[2];
+                Assert.True((bool)h.Call("ТестУстройства", device));
+                Assert.Equal("Связь с API Revizor установлена.", device[0]);
+            }
+        }
     }
 }
