@@ -71,6 +71,7 @@ namespace Revizor.Tsd.Stubs
                     status = 400;
                     answer = ex.Message;
                 }
+                Console.WriteLine(ctx.Request.HttpMethod + " " + ctx.Request.Url.PathAndQuery + " -> " + status + " " + answer);
                 byte[] bytes = Encoding.UTF8.GetBytes(answer);
                 ctx.Response.StatusCode = status;
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
