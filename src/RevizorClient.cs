@@ -152,11 +152,11 @@ namespace Revizor.Tsd
 
         private static string GetStr(Dictionary<string, object> map, string key)
         {
-            // Unlike Get in ComClasses, a present value converting to null is not replaced with
-            // "".
+            // Unlike Get in ComClasses, a missing value is null, so that BuildFactXml and
+            // ToLineMaps write a missing quantity as "0".
             return map.ContainsKey(key) && map[key] != null
                 ? Convert.ToString(map[key], CultureInfo.InvariantCulture)
-                : "";
+                : null;
         }
 
         public void Dispose()
