@@ -29,6 +29,13 @@ namespace Revizor.Tsd.Tests
             addIn.GetMethodName(byEnglish, 0, ref ru);
             addIn.GetMethodName(byEnglish, 1, ref en);
             Assert.Equal(new[] { "ПолучитьВерсию", "GetVersion" }, new[] { ru, en });
+            int methods = 0, parameters = 0, properties = -1;
+            bool hasReturn = false;
+            addIn.GetNMethods(ref methods);
+            addIn.GetNParams(byEnglish, ref parameters);
+            addIn.HasRetVal(byEnglish, ref hasReturn);
+            addIn.GetNProps(ref properties);
+            Assert.Equal(new object[] { 28, 0, true, 0 }, new object[] { methods, parameters, hasReturn, properties });
 
             object ret = null;
             var args = new object[0];
