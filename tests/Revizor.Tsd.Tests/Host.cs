@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using Revizor.Tsd.Stubs;
 using Xunit;
 
-// The driver log, PATH and the stand-ins' ports are shared by the whole process.
+// The driver log is shared by the whole process, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Revizor.Tsd.Tests
