@@ -19,11 +19,11 @@ namespace Revizor.Tsd.Examples
                 return 2;
             }
             AddIn.Init(null);
-            object info = null;
+            object[] info = new object[1];
             string extension = "";
             AddIn.GetInfo(ref info);
             AddIn.RegisterExtensionAs(ref extension);
-            Console.WriteLine("version " + ((object[])info)[0] + ", extension " + extension);
+            Console.WriteLine("version " + info[0] + ", extension " + extension);
 
             Call("SetParameter", "ApiUrl", args[0]);
             Call("SetParameter", "WarehouseId", args[1]);

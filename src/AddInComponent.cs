@@ -29,7 +29,7 @@ namespace Revizor.Tsd
             DriverLog.Write("Done");
         }
 
-        public void GetInfo(ref object info)
+        public void GetInfo(ref object[] info)
         {
             // Reports the interface version the host expects from this component.
             info = new object[] { 2000 };
@@ -93,8 +93,8 @@ namespace Revizor.Tsd
                 return;
             }
             MethodDef m = MethodTable.All[methodNum];
-            // Alias 0 selects the Russian name, any other alias the English one.
-            methodName = methodAlias == 0 ? m.Ru : m.En;
+            // Alias 0 selects the English name, any other alias the Russian (local) one.
+            methodName = methodAlias == 0 ? m.En : m.Ru;
         }
 
         public void GetNParams(int methodNum, ref int pParams)

@@ -35,7 +35,7 @@ namespace Revizor.Tsd.Com
         /// Values are returned through ref parameters, since the native methods return results via
         /// out pointers.
         /// </summary>
-        void GetInfo(ref object info);
+        void GetInfo([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref object[] info);
     }
 
     [ComImport]

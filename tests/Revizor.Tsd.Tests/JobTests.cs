@@ -14,9 +14,9 @@ namespace Revizor.Tsd.Tests
         {
             var addIn = new AddInComponent();
             addIn.Init(null);
-            object info = null;
+            object[] info = new object[1];
             addIn.GetInfo(ref info);
-            Assert.Equal(2000, ((object[])info)[0]);
+            Assert.Equal(2000, info[0]);
             string extension = "";
             addIn.RegisterExtensionAs(ref extension);
             Assert.Equal("RevizorTSD", extension);
@@ -26,8 +26,8 @@ namespace Revizor.Tsd.Tests
             addIn.FindMethod("getversion", ref byEnglish);
             Assert.Equal(byRussian, byEnglish);
             string ru = "", en = "";
-            addIn.GetMethodName(byEnglish, 0, ref ru);
-            addIn.GetMethodName(byEnglish, 1, ref en);
+            addIn.GetMethodName(byEnglish, 0, ref en);
+            addIn.GetMethodName(byEnglish, 1, ref ru);
             Assert.Equal(new[] { "ПолучитьВерсию", "GetVersion" }, new[] { ru, en });
             int methods = 0, parameters = 0, properties = -1;
             bool hasReturn = false;
