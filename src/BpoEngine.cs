@@ -1,9 +1,4 @@
-using System;
-using System.Net.Http;
-using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
-using UnmanagedType = System.Runtime.InteropServices.UnmanagedType;
-using VarEnum = System.Runtime.InteropServices.VarEnum;
 
 namespace Revizor.Tsd
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
-using Revizor.Tsd;
 
 namespace Revizor.Tsd
 {
