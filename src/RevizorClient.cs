@@ -132,7 +132,7 @@ namespace Revizor.Tsd
                 // gives 1.5.
                 decimal.TryParse(item.Quantity, NumberStyles.Any, CultureInfo.GetCultureInfo("ru-RU"), out qty);
                 if (qty == 0m)
-                 decimal.TryParse(item.Quantity, NumberStyles.Any, CultureInfo.InvariantCulture, out qty);
+                    decimal.TryParse(item.Quantity, NumberStyles.Any, CultureInfo.InvariantCulture, out qty);
                 decimal price;
                 // Price retries only when the ru-RU parse fails. An unparsable value ends up as 0.
                 if (!decimal.TryParse(item.Price, NumberStyles.Any, CultureInfo.GetCultureInfo("ru-RU"), out price))
